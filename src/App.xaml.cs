@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using CalriNor.Services;
 
@@ -17,7 +18,7 @@ public partial class App : Application
     // forward and exits.
     const string MutexName = "Local\\CalriNor";
     const string ActivateEventName = "Local\\CalriNor.Activate";
-    static global::System.Threading.Mutex? _instanceMutex;
+    static Mutex? _instanceMutex;
     static EventWaitHandle? _activateEvent;
 
     public static bool LaunchedByAutoStart { get; private set; }
@@ -50,7 +51,7 @@ public partial class App : Application
         };
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
             CrashAndRelaunch(args.ExceptionObject as Exception ?? new Exception("Unknown fatal error"));
-        global::System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) =>
+        TaskScheduler.UnobservedTaskException += (_, args) =>
         {
             // Log faulted tasks but never tear the whole player down over
             // one of them.
